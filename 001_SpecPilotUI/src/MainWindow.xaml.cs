@@ -268,10 +268,10 @@ public partial class MainWindow : Window
                     string folderName = Path.GetFileName(selectedFolder.Path);
                     // Zero-state fallback: Seamlessly seed minimal .specpilot/project.json and task.ledger.json
                     var stubProfile = new ProjectProfile(
-                        Version: "1.0.0",
+                        SchemaVersion: "1.0.0",
                         ProjectId: folderName.ToLowerInvariant().Replace(" ", "-"),
                         ProjectName: folderName,
-                        Description: "Native/Managed Solution",
+                        ProjectType: "Native/Managed Solution",
                         RootPath: selectedFolder.Path,
                         SpecRoots: new[] { "spec", "docs" },
                         SourceRoots: new[] { "src" },

@@ -54,3 +54,32 @@ public record AtomicTask(
     [property: JsonPropertyName("acceptance_verification")]  AcceptanceVerification AcceptanceVerification,
     [property: JsonPropertyName("doc_gate")]                 DocGate DocGate,
     [property: JsonPropertyName("verification_clearance")]   VerificationClearance? VerificationClearance = null);
+
+/// <summary>
+/// A group of atomic tasks within a milestone.
+/// </summary>
+public record Epic(
+    string EpicId,
+    string Title,
+    IReadOnlyList<AtomicTask> Tasks);
+
+/// <summary>
+/// An ordered milestone holding the epics of one delivery stage; archived whole once every
+/// task in it is Verified.
+/// </summary>
+public record Milestone(
+    string MilestoneId,
+    string Title,
+    int Order,
+    string Status,
+    IReadOnlyList<Epic> Epics);
+
+/// <summary>
+/// Root of ledger.json: the milestones of a workspace and the id of the task in progress.
+/// </summary>
+public record TaskLedger(
+    string Version,
+    string ProjectId,
+    DateTime LastUpdatedUtc,
+    string ActiveTaskId,
+    IReadOnlyList<Milestone> Milestones);

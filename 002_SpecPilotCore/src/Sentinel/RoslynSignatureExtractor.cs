@@ -62,12 +62,12 @@ public static class RoslynSignatureExtractor
             
             symbols.Add(new ExtractedSymbol(
                 Name: typeNode.Identifier.Text,
-                Kind: typeNode.Kind().ToString(),
+                Kind: typeNode.Kind().ToString().Replace("Declaration", string.Empty),
                 Visibility: visibility,
                 Signature: signature,
-                Line: line,
-                Sha256: signatureSha256,
-                OriginalBodyBytes: Encoding.UTF8.GetByteCount(signature)
+                LineNumber: line,
+                SignatureSha256: signatureSha256,
+                ByteSize: Encoding.UTF8.GetByteCount(signature)
             ));
         }
 
@@ -93,17 +93,17 @@ public static class RoslynSignatureExtractor
                 Kind: "Method",
                 Visibility: visibility,
                 Signature: signature,
-                Line: line,
-                Sha256: signatureSha256,
-                OriginalBodyBytes: Encoding.UTF8.GetByteCount(signature)
+                LineNumber: line,
+                SignatureSha256: signatureSha256,
+                ByteSize: Encoding.UTF8.GetByteCount(signature)
             ));
         }
 
         return new FileSymbolEntry(
-            RelativePath: normalizedRelativePath,
-            Sha256: sha256,
-            Language: "csharp",
-            NamespaceFqn: namespaceDeclaration,
+            FilePath: normalizedRelativePath,
+            FileSha256: sha256,
+            AdapterId: "csharp",
+            Namespace: namespaceDeclaration,
             Symbols: symbols
         );
     }
@@ -161,8 +161,8 @@ public static class RoslynSignatureExtractor
         return new SymbolsCache(
             SchemaVersion: "1.0.0",
             ProjectId: projectId,
-            ExtractedAtUtc: DateTime.UtcNow,
-            TotalSymbolsCount: totalSymbolsCount,
+            IndexedAtUtc: DateTime.UtcNow,
+            TotalSymbolCount: totalSymbolsCount,
             Files: filesList
         );
     }

@@ -131,7 +131,7 @@ public class WorkspaceStore
             SchemaVersion = "1.0.0",
             ArchivedAtUtc = DateTime.UtcNow,
             Milestone = milestone,
-            SymbolsCache = symbolsCache
+            SymbolManifest = symbolsCache
         };
 
         var json = JsonSerializer.Serialize(archiveObj, JsonOptions);
