@@ -209,10 +209,10 @@ public partial class MainWindow : Window
         {
             if (result.Success)
             {
-                // A verification claim that returns a payload is copied and shown in place without
+                // A contract query that returns a payload is copied and shown in place without
                 // reloading, since a reload would select a task and overwrite the rendered payload
                 // through the mode switch.
-                if (result.Kind == IngestionKind.VerificationClaim && !string.IsNullOrWhiteSpace(result.OutputPayload))
+                if (result.Kind == IngestionKind.ContractQuery && !string.IsNullOrWhiteSpace(result.OutputPayload))
                 {
                     // Command Pulse Mode intercepted – auto copy and render targeted payload
                     var pkg = new Windows.ApplicationModel.DataTransfer.DataPackage();
