@@ -1,8 +1,11 @@
 using System;
+using System.Linq;
+using System.Threading.Tasks;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
+using Windows.ApplicationModel.DataTransfer;
 
 namespace SpecPilot.UI.Dialogs;
 
@@ -17,6 +20,28 @@ public sealed partial class AboutDialog : UserControl
     {
         InitializeComponent();
         BtnCloseOverlay.Click += (s, e) => CloseOverlay();
+        BtnCopyDiagnostics.Click += OnCopyDiagnosticsClick;
+    }
+
+    private async void OnCopyDiagnosticsClick(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            // One "Label: Value" line per row of the detail table, read from its TextBlocks by
+            // Grid.Row and Grid.Column, so the markup stays the only place the text is written.
+            var cells = DetailsGrid.Children.OfType<TextBlock>().ToList();
+            var lines = cells.Where(label => Grid.GetColumn(label) == 0)
+                .OrderBy(label => Grid.GetRow(label))
+                .Select(label => $"{label.Text}: {cells.First(value => Grid.GetRow(value) == Grid.GetRow(label) && Grid.GetColumn(value) == 1).Text}");
+            var package = new DataPackage();
+            package.SetText(string.Join(Environment.NewLine, lines));
+            Clipboard.SetContent(package);
+
+            BtnCopyDiagnostics.Content = "[ COPIED ]";
+            await Task.Delay(900);
+            BtnCopyDiagnostics.Content = "Copy Technical Diagnostics";
+        }
+        catch { }
     }
 
     public void ShowOverlay(Grid hostRoot)
