@@ -90,7 +90,7 @@ public static class PromptWeaver
         }
 
         sb.AppendLine("#### TARGET DELIVERABLES");
-        foreach (var d in task.TargetDeliverables)
+        foreach (var d in task.TargetDeliverables ?? Array.Empty<string>())
         {
             sb.AppendLine($"- {d}");
         }
@@ -100,7 +100,7 @@ public static class PromptWeaver
         sb.AppendLine("// The following contracts are required for this task. They must be used as written.");
         // A single .xaml deliverable switches every fallback contract to the named-element
         // wording, even when other deliverables are code files.
-        var xamlTask = task.TargetDeliverables.Any(d => d.EndsWith(".xaml", StringComparison.OrdinalIgnoreCase));
+        var xamlTask = (task.TargetDeliverables ?? Array.Empty<string>()).Any(d => d.EndsWith(".xaml", StringComparison.OrdinalIgnoreCase));
         // Extracted signatures take precedence. RequiredContracts are listed only when no symbol
         // was matched.
         if (matchedSymbols.Count > 0)
@@ -114,7 +114,7 @@ public static class PromptWeaver
         }
         else
         {
-            foreach (var contract in task.RequiredContracts)
+            foreach (var contract in task.RequiredContracts ?? Array.Empty<string>())
             {
                 if (xamlTask)
                 {
@@ -156,12 +156,12 @@ public static class PromptWeaver
         sb.AppendLine();
 
         sb.AppendLine("#### ACCEPTANCE CRITERIA");
-        // Unlike the verification snapshot, this path dereferences AcceptanceVerification without
-        // a null check.
-        sb.AppendLine($"Type: {task.AcceptanceVerification.TestType}");
+        // Null-safe as in the verification snapshot, so a manifest task without acceptance data
+        // still renders.
+        sb.AppendLine($"Type: {task.AcceptanceVerification?.TestType ?? "Unspecified"}");
         sb.AppendLine($"Assertion:");
         sb.AppendLine($"```");
-        sb.AppendLine(task.AcceptanceVerification.Assertion);
+        sb.AppendLine(task.AcceptanceVerification?.Assertion ?? "No acceptance assertion defined.");
         sb.AppendLine($"```");
         sb.AppendLine();
 
@@ -237,13 +237,17 @@ public static class PromptWeaver
         var sb = new StringBuilder();
         bool captured = false;
         int targetLevel = 0;
+        bool inFence = false;
+        // An exact slug match anywhere in the document wins over an earlier loose one.
+        bool exactExists = lines.Any(l => l.Trim().StartsWith("#") && NormalizeAnchorSlug(l.Trim()).Equals(targetSlug, StringComparison.OrdinalIgnoreCase));
 
         foreach (var line in lines)
         {
             var trimmed = line.Trim();
-            // Any trimmed line starting with '#' counts as a heading, including '#' lines inside
-            // fenced code blocks.
-            if (trimmed.StartsWith("#"))
+            // A trimmed line starting with '#' counts as a heading, except inside ``` fenced code
+            // blocks, where shell comments and preprocessor lines stay part of the section.
+            if (trimmed.StartsWith("```")) inFence = !inFence;
+            if (!inFence && trimmed.StartsWith("#"))
             {
                 int levelCount = trimmed.TakeWhile(c => c == '#').Count();
                 var headingText = trimmed.Substring(levelCount).Trim();
@@ -251,14 +255,15 @@ public static class PromptWeaver
 
                 if (!captured)
                 {
-                    // Matching is loose. Besides exact text or slug equality, either slug being a
-                    // prefix of the other is accepted, so anchor "setup" also matches "Setup
-                    // Guide". A heading whose slug is empty matches any anchor, because every
-                    // string starts with "".
+                    // Matching is loose when no heading matches exactly. Besides exact text or
+                    // slug equality, either slug being a prefix of the other is then accepted, so
+                    // anchor "setup" also matches "Setup Guide". A heading whose slug is empty
+                    // never matches loosely.
                     bool headingMatches = headingText.Equals(targetHeading, StringComparison.OrdinalIgnoreCase) ||
                         currentSlug.Equals(targetSlug, StringComparison.OrdinalIgnoreCase) ||
-                        currentSlug.StartsWith(targetSlug, StringComparison.OrdinalIgnoreCase) ||
-                        targetSlug.StartsWith(currentSlug, StringComparison.OrdinalIgnoreCase);
+                        (!exactExists && currentSlug.Length > 0 &&
+                         (currentSlug.StartsWith(targetSlug, StringComparison.OrdinalIgnoreCase) ||
+                          targetSlug.StartsWith(currentSlug, StringComparison.OrdinalIgnoreCase)));
 
                     if (headingMatches)
                     {
@@ -345,7 +350,8 @@ public static class PromptWeaver
                 }
                 walked = true;
             }
-            catch { walked = false; }
+            // Partial counts from a walk that failed midway are dropped for the cache's.
+            catch { walked = false; extCounts.Clear(); }
         }
 
         if (!walked && symbolsCache != null)
@@ -617,12 +623,12 @@ public static class PromptWeaver
         foreach (var reqPath in requestedFiles)
         {
             // Matches on exact path or on a path suffix in either separator style. The suffix test
-            // does not require a directory boundary, so "Foo.cs" also matches "BarFoo.cs". The
-            // first hit in cache order wins.
+            // lands on a directory boundary, so "Foo.cs" matches "src/Foo.cs" but not "BarFoo.cs".
+            // The first hit in cache order wins.
             var cachedFile = symbolsCache.Files.FirstOrDefault(f =>
                 f.FilePath.Equals(reqPath, StringComparison.OrdinalIgnoreCase) ||
-                f.FilePath.EndsWith(reqPath.Replace('/', '\\'), StringComparison.OrdinalIgnoreCase) ||
-                f.FilePath.EndsWith(reqPath.Replace('\\', '/'), StringComparison.OrdinalIgnoreCase));
+                ("\\" + f.FilePath).EndsWith("\\" + reqPath.Replace('/', '\\'), StringComparison.OrdinalIgnoreCase) ||
+                ("/" + f.FilePath).EndsWith("/" + reqPath.Replace('\\', '/'), StringComparison.OrdinalIgnoreCase));
 
             if (cachedFile != null)
             {
@@ -723,7 +729,7 @@ public static class PromptWeaver
         sb.AppendLine();
 
         sb.AppendLine("#### ACCEPTANCE CRITERIA");
-        // Null-safe here, unlike the worker brief, so a task without acceptance data still
+        // Null-safe here, as in the worker brief, so a task without acceptance data still
         // renders.
         sb.AppendLine($"Type: {task.AcceptanceVerification?.TestType ?? "Unspecified"}");
         sb.AppendLine("Assertion:");

@@ -1,3 +1,4 @@
+using SpecPilot.Core.Ingestion;
 using SpecPilot.Core.Models;
 using SpecPilot.Core.Weaver;
 
@@ -38,6 +39,23 @@ public class PromptWeaverTests
         Assert.Contains("// Source Line: 3" + Environment.NewLine + "public class Widget { /* ... */ }", brief);
         Assert.Contains("- DO NOT Use Reflection" + Environment.NewLine + "- DO NOT Static State", brief);
         Assert.DoesNotContain("DO NOT use reflection", brief);
+    }
+
+    [Fact]
+    public void DirectiveBrief_RendersAManifestTaskThatOmitsItsBlocks()
+    {
+        using var ws = new TempWorkspace();
+        PayloadIngestionEngine.IngestRawBlock("""
+            ```specpilot-manifest
+            { "milestone_id": "MS-01", "epic_id": "EP-01", "tasks": [{ "task_id": "T-9", "title": "Bare", "status": "Ready" }] }
+            ```
+            """, ws.Store);
+        var task = ws.Store.LoadLedger().Milestones[0].Epics[0].Tasks[0];
+
+        var brief = PromptWeaver.AssembleWorkerDirectiveBrief("demo", "Initial Backlog", task, [], ws.Root, ws.Store.LoadConstitution());
+
+        Assert.Contains("Active Task: T-9 - Bare", brief);
+        Assert.Contains("Type: Unspecified", brief);
     }
 
     [Fact]
@@ -92,5 +110,8 @@ public class PromptWeaverTests
         Assert.Equal(string.Join(Environment.NewLine, "## Setup", "step one", "### Detail", "kept"), section);
         Assert.Equal(Spec.Trim(), PromptWeaver.ExtractSpecSection(Spec, "Nowhere"));
         Assert.Equal(Spec.Trim(), PromptWeaver.ExtractSpecSection(Spec, null));
+
+        var fenced = string.Join(Environment.NewLine, "## Build", "```sh", "# install first", "make", "```", "after", "## Next", "dropped");
+        Assert.Equal(string.Join(Environment.NewLine, "## Build", "```sh", "# install first", "make", "```", "after"), PromptWeaver.ExtractSpecSection(fenced, "Build"));
     }
 }
