@@ -84,6 +84,8 @@ public sealed partial class AboutDialog : UserControl
     {
         if (_dimmer == null) return;
         _hostRoot?.Children.Remove(_dimmer);
+        // The card lets go of this control, so a later ShowOverlay can give it a new card.
+        if (Parent is Border card) card.Child = null;
         _dimmer = null;
         _hostRoot = null;
         // Raised only after the dimmer is removed and fields cleared, so a handler may call

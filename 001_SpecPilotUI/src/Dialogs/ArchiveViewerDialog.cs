@@ -73,6 +73,7 @@ public sealed partial class ArchiveViewerDialog : UserControl
         MasterList.Items.Clear();
         MilestoneHeaderText.Text = "MILESTONE // NO ARCHIVE SELECTED";
         MilestoneMetaText.Text = "ID: -- // ARCHIVED: -- // SYMBOLS: 0 SNAPSHOTTED";
+        RawJsonViewer.Text = string.Empty;
         ResetTaskInspector();
     }
 
@@ -593,6 +594,8 @@ public sealed partial class ArchiveViewerDialog : UserControl
     {
         if (_dimmer is null) return;
         _hostRoot?.Children.Remove(_dimmer);
+        // The box lets go of this control, so a later ShowOverlay can give it a new box.
+        if (Parent is Border box) box.Child = null;
         _dimmer = null;
         _hostRoot = null;
         Closed?.Invoke(this, EventArgs.Empty);

@@ -101,8 +101,12 @@ public sealed partial class ConstitutionDialog : UserControl
             ReloadFromStore();
             return true;
         }
-        catch
+        catch (Exception ex)
         {
+            // The record goes back to what the store holds, and the failure shows in place of the
+            // compiled line.
+            _constitution = _store.LoadConstitution();
+            CompiledText.Text = "SAVE FAILED: " + ex.Message;
             return false;
         }
     }
@@ -120,9 +124,9 @@ public sealed partial class ConstitutionDialog : UserControl
 
     private void OnInitiateInterviewClick(object sender, RoutedEventArgs e)
     {
-        // The save result is ignored here, so the interview brief is still assembled from the text
-        // box even when saving fails.
-        SaveNotes();
+        // A failed save stops here and leaves the dialog open with its message, so no brief is
+        // built from notes that were not saved.
+        if (!SaveNotes()) return;
 
         var prompt = PromptWeaver.AssembleConstitutionInterviewBrief(
             _profile.ProjectName,
@@ -182,6 +186,8 @@ public sealed partial class ConstitutionDialog : UserControl
         // overlay.
         if (_dimmer is null) return;
         _hostRoot?.Children.Remove(_dimmer);
+        // The card lets go of this dialog, so a later ShowOverlay can give it a new card.
+        if (Parent is Border card) card.Child = null;
         _dimmer = null;
         _hostRoot = null;
         Closed?.Invoke(this, EventArgs.Empty);

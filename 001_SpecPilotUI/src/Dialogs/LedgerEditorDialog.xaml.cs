@@ -42,6 +42,7 @@ namespace SpecPilot.UI.Dialogs
         {
             try
             {
+                this.BtnStripGhosts.Content = "[ STRIP UNASSIGNED TASKS ]";
                 // Snake-case names with case-insensitive reading must match ShowAndGetResultAsync,
                 // or stripped text would round-trip differently from what Save parses.
                 var options = new JsonSerializerOptions
@@ -78,6 +79,9 @@ namespace SpecPilot.UI.Dialogs
             }
             catch (Exception)
             {
+                // Malformed JSON, or a ledger without its epics or tasks, leaves the text as it is;
+                // the button says so until the next click.
+                this.BtnStripGhosts.Content = "[ STRIP FAILED: LEDGER JSON NOT READABLE ]";
             }
         }
 

@@ -380,6 +380,8 @@ public sealed partial class SymbolsExplorerDialog : UserControl
         // This removes the dimmer together with the border holding this control. Closed fires only
         // when an overlay was actually open.
         _hostRoot?.Children.Remove(_dimmer);
+        // The border lets go of this control, so a later ShowOverlay can give it a new border.
+        if (Parent is Border border) border.Child = null;
         _dimmer = null;
         _hostRoot = null;
         // Closed is raised after the overlay state is cleared, so a handler may call ShowOverlay
