@@ -76,8 +76,8 @@ public partial class MainWindow : Window
     {
         try
         {
-            string iconPath = System.IO.Path.Combine(AppContext.BaseDirectory, "SpecPilot_AppIcon.ico");
-            if (System.IO.File.Exists(iconPath))
+            string iconPath = Path.Combine(AppContext.BaseDirectory, "SpecPilot_AppIcon.ico");
+            if (File.Exists(iconPath))
             {
                 AppWindow.SetIcon(iconPath);
             }
@@ -442,15 +442,15 @@ public partial class MainWindow : Window
         {
             BtnAdvanceStage.IsEnabled = true;
             BtnAdvanceStage.Content = "[ ADVANCE ACTIVE TASK ]";
-            BtnAdvanceStage.Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, 0, 255, 157)); // AccentCyber
-            BtnAdvanceStage.BorderBrush = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, 0, 255, 157));
+            BtnAdvanceStage.Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 0, 255, 157)); // AccentCyber
+            BtnAdvanceStage.BorderBrush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 0, 255, 157));
         }
         else
         {
             BtnAdvanceStage.IsEnabled = false;
             BtnAdvanceStage.Content = "[ ADVANCE STAGE (LOCKED) ]";
-            BtnAdvanceStage.Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, 72, 79, 88)); // TextMuted
-            BtnAdvanceStage.BorderBrush = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, 28, 38, 54)); // BorderDim
+            BtnAdvanceStage.Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 72, 79, 88)); // TextMuted
+            BtnAdvanceStage.BorderBrush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 28, 38, 54)); // BorderDim
         }
 
         LstDeliverables.ItemsSource = task.TargetDeliverables ?? Array.Empty<string>();
@@ -907,6 +907,6 @@ public partial class MainWindow : Window
             return;
         }
         byte a = 255, r = Convert.ToByte(hexColor.Substring(1, 2), 16), g = Convert.ToByte(hexColor.Substring(3, 2), 16), b = Convert.ToByte(hexColor.Substring(5, 2), 16);
-        TxtStatusMessage.Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(a, r, g, b));
+        TxtStatusMessage.Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(a, r, g, b));
     }
 }

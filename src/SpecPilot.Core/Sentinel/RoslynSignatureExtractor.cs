@@ -167,7 +167,7 @@ public static class RoslynSignatureExtractor
         );
     }
 
-    private static string GetVisibility(Microsoft.CodeAnalysis.SyntaxTokenList modifiers)
+    private static string GetVisibility(SyntaxTokenList modifiers)
     {
         if (modifiers.Any(SyntaxKind.PublicKeyword)) return "public";
         if (modifiers.Any(SyntaxKind.ProtectedKeyword)) return "protected";

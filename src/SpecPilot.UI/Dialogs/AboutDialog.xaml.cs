@@ -64,13 +64,13 @@ public sealed partial class AboutDialog : UserControl
 
         // The card takes this control as its child, so it is parented here rather than by the
         // host.
-        var modalCard = new Microsoft.UI.Xaml.Controls.Border
+        var modalCard = new Border
         {
             Background = (SolidColorBrush)resources["BrushSurfaceBg"],
             BorderBrush = (SolidColorBrush)resources["BrushBorderSlate"],
-            BorderThickness = new Microsoft.UI.Xaml.Thickness(1),
-            CornerRadius = new Microsoft.UI.Xaml.CornerRadius(8),
-            Padding = new Microsoft.UI.Xaml.Thickness(24),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(8),
+            Padding = new Thickness(24),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
             Child = this

@@ -478,7 +478,7 @@ public sealed partial class ArchiveViewerDialog : UserControl
                 using var sha = SHA256.Create();
                 // FileShare.ReadWrite lets the hash be taken while another process holds the file
                 // open for writing, instead of the open failing and the row reporting missing.
-                using var fs = File.Open(fullPath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
+                using var fs = File.Open(fullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 // Lower-case hex keeps the display consistent; the comparison below ignores case
                 // anyway, so a recorded hash in either case still matches.
                 currentHash = Convert.ToHexString(sha.ComputeHash(fs)).ToLowerInvariant();

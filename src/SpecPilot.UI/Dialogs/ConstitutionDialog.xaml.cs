@@ -17,8 +17,8 @@ public sealed partial class ConstitutionDialog : UserControl
     private readonly WorkspaceStore _store;
     private readonly ProjectProfile _profile;
     private readonly SymbolsCache _symbolsCache;
-    private Microsoft.UI.Xaml.Controls.Grid? _dimmer;
-    private Microsoft.UI.Xaml.Controls.Grid? _hostRoot;
+    private Grid? _dimmer;
+    private Grid? _hostRoot;
     private ProjectConstitution? _constitution;
 
     /// <summary>Raised when the overlay is closed.</summary>
@@ -118,7 +118,7 @@ public sealed partial class ConstitutionDialog : UserControl
         BtnSaveNotes.Content = "[ SAVED ]";
         // The confirmation label reverts after 900 ms; a second click within that window starts
         // another delay.
-        await System.Threading.Tasks.Task.Delay(900);
+        await Task.Delay(900);
         BtnSaveNotes.Content = "[ SAVE NOTES ONLY ]";
     }
 
@@ -142,7 +142,7 @@ public sealed partial class ConstitutionDialog : UserControl
     /// <summary>
     /// Presents this dialog as a floating, opaque card inside the supplied host.
     /// </summary>
-    public void ShowOverlay(Microsoft.UI.Xaml.Controls.Grid hostRoot)
+    public void ShowOverlay(Grid hostRoot)
     {
         // Showing an already open overlay does nothing, so the control is never parented twice and
         // the first host stays the one CloseOverlay removes from.
@@ -151,27 +151,27 @@ public sealed partial class ConstitutionDialog : UserControl
 
         var resources = Application.Current.Resources;
 
-        _dimmer = new Microsoft.UI.Xaml.Controls.Grid
+        _dimmer = new Grid
         {
             Background = (SolidColorBrush)resources["BrushOverlayDimmer"],
-            HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch,
-            VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Stretch
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            VerticalAlignment = VerticalAlignment.Stretch
         };
 
         // The dimmer spans every host row so it covers the whole host; a host with no row
         // definitions still gets a span of 1.
         var rowCount = Math.Max(1, hostRoot.RowDefinitions.Count);
-        Microsoft.UI.Xaml.Controls.Grid.SetRowSpan(_dimmer, rowCount);
+        Grid.SetRowSpan(_dimmer, rowCount);
 
-        var card = new Microsoft.UI.Xaml.Controls.Border
+        var card = new Border
         {
             Background = (SolidColorBrush)resources["BrushSurfaceBg"],
             BorderBrush = (SolidColorBrush)resources["BrushBorderSlate"],
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(20),
-            HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Center,
-            VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Center,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
             Child = this
         };
 

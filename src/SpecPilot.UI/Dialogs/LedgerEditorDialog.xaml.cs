@@ -15,7 +15,7 @@ namespace SpecPilot.UI.Dialogs
         private readonly WorkspaceStore _store;
         private readonly string _ledgerJsonPath;
 
-        public LedgerEditorDialog(WorkspaceStore store, Microsoft.UI.Xaml.XamlRoot xamlRoot)
+        public LedgerEditorDialog(WorkspaceStore store, XamlRoot xamlRoot)
         {
             this._store = store;
             this._ledgerJsonPath = store.LedgerJsonPath;

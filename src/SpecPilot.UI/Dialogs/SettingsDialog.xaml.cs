@@ -96,7 +96,7 @@ public sealed partial class SettingsDialog : ContentDialog
     /// Adds the picked folder to a comma-separated roots box as a path relative to the workspace;
     /// cancelling, an outside folder or an existing entry leaves the box unchanged.
     /// </summary>
-    private async System.Threading.Tasks.Task BrowseAndAppendRootAsync(TextBox target)
+    private async Task BrowseAndAppendRootAsync(TextBox target)
     {
         if (!TryGetWindowHandle(out var hwnd))
             return;
@@ -157,7 +157,7 @@ public sealed partial class SettingsDialog : ContentDialog
         _ = BrowseAndAppendIgnoreFolderAsync();
     }
 
-    private async System.Threading.Tasks.Task BrowseAndAppendIgnoreFolderAsync()
+    private async Task BrowseAndAppendIgnoreFolderAsync()
     {
         try
         {
@@ -204,7 +204,7 @@ public sealed partial class SettingsDialog : ContentDialog
     /// <summary>
     /// Returns the edited profile on Save and null on Cancel or any other close.
     /// </summary>
-    public async System.Threading.Tasks.Task<ProjectProfile?> ShowAndGetResultAsync()
+    public async Task<ProjectProfile?> ShowAndGetResultAsync()
     {
         var result = await ShowAsync();
         if (result == ContentDialogResult.Primary)

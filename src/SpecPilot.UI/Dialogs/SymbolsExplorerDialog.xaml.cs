@@ -314,7 +314,7 @@ public sealed partial class SymbolsExplorerDialog : UserControl
             BtnCopySignature.Content = "[ COPIED ]";
             // The label reads "[ COPIED ]" for 900 ms and then goes back; a second click inside
             // that window starts another timer, and whichever finishes last restores the text.
-            await System.Threading.Tasks.Task.Delay(900);
+            await Task.Delay(900);
             BtnCopySignature.Content = "[ COPY SIGNATURE ]";
         }
         catch { }
@@ -331,7 +331,7 @@ public sealed partial class SymbolsExplorerDialog : UserControl
             Clipboard.SetContent(package);
 
             BtnCopyIdentifier.Content = "[ COPIED ]";
-            await System.Threading.Tasks.Task.Delay(900);
+            await Task.Delay(900);
             BtnCopyIdentifier.Content = "[ COPY IDENTIFIER ]";
         }
         catch { }
