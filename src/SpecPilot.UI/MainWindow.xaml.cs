@@ -755,7 +755,7 @@ public partial class MainWindow : Window
         string activeMilestoneTitle = _ledger.Milestones.FirstOrDefault()?.Title ?? "Active Milestone";
         // The index follows the combo box order: 0 directive brief (also the default), 1
         // inception, 2 verification, 3 constitution interview.
-        string payload = (CmbCollabMode.SelectedIndex) switch
+        string payload = CmbCollabMode.SelectedIndex switch
         {
             1 => PromptWeaver.AssembleInceptionPayload(_profile, activeMilestoneTitle, "Implement feature specification.", _symbolsCache),
             2 => PromptWeaver.AssembleVerificationSnapshot(_profile.ProjectId, _currentTask, _store.RootPath, _symbolsCache),

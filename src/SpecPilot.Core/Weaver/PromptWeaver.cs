@@ -159,10 +159,10 @@ public static class PromptWeaver
         // Null-safe as in the verification snapshot, so a manifest task without acceptance data
         // still renders.
         sb.AppendLine($"Type: {task.AcceptanceVerification?.TestType ?? "Unspecified"}");
-        sb.AppendLine($"Assertion:");
-        sb.AppendLine($"```");
+        sb.AppendLine("Assertion:");
+        sb.AppendLine("```");
         sb.AppendLine(task.AcceptanceVerification?.Assertion ?? "No acceptance assertion defined.");
-        sb.AppendLine($"```");
+        sb.AppendLine("```");
         sb.AppendLine();
 
         sb.AppendLine("#### INSTRUCTION TO DIRECTOR");
@@ -198,10 +198,9 @@ public static class PromptWeaver
             return string.Empty;
 
         var sb = new StringBuilder();
-        var input = text;
-        for (int i = 0; i < input.Length; i++)
+        for (int i = 0; i < text.Length; i++)
         {
-            char c = input[i];
+            char c = text[i];
             if (char.IsLetterOrDigit(c))
             {
                 sb.Append(char.ToLowerInvariant(c));
@@ -212,8 +211,7 @@ public static class PromptWeaver
             }
         }
 
-        var result = Regex.Replace(sb.ToString(), @"-+", "-").Trim('-');
-        return result;
+        return Regex.Replace(sb.ToString(), @"-+", "-").Trim('-');
     }
 
     /// <summary>
@@ -755,7 +753,6 @@ public static class PromptWeaver
         sb.AppendLine(" ");
         sb.AppendLine("### IMPLEMENTOR REPORTING");
         sb.AppendLine(" ");
-        sb.Append("");
 
         return sb.ToString();
     }

@@ -160,8 +160,7 @@ public sealed partial class ConstitutionDialog : UserControl
 
         // The dimmer spans every host row so it covers the whole host; a host with no row
         // definitions still gets a span of 1.
-        var rowCount = Math.Max(1, hostRoot.RowDefinitions.Count);
-        Grid.SetRowSpan(_dimmer, rowCount);
+        Grid.SetRowSpan(_dimmer, Math.Max(1, hostRoot.RowDefinitions.Count));
 
         var card = new Border
         {

@@ -48,8 +48,7 @@ public sealed partial class SettingsDialog : ContentDialog
                 BorderBrush = (Brush)Application.Current.Resources["BrushChipInactiveBorder"]
             };
             // Each chip adds its own label to the ignore box when clicked.
-            var captured = name;
-            btn.Click += (s, e) => AppendIgnoreToken(captured);
+            btn.Click += (s, e) => AppendIgnoreToken(name);
             ChipRow.Children.Add(btn);
         }
     }

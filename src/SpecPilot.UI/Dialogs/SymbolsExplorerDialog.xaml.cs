@@ -90,11 +90,9 @@ public sealed partial class SymbolsExplorerDialog : UserControl
                 BorderBrush = (SolidColorBrush)Application.Current.Resources["BrushChipInactiveBorder"]
             };
 
-            // The lambda reads this copy so each chip sets its own kind as the active filter.
-            var capturedKind = kind;
             chipBtn.Click += (s, e) =>
             {
-                _activeKindFilter = capturedKind;
+                _activeKindFilter = kind;
                 RefreshChipVisuals();
                 ApplyFilter();
             };
@@ -171,8 +169,7 @@ public sealed partial class SymbolsExplorerDialog : UserControl
             MasterList.Items.Add(row);
         }
 
-        int grandTotal = _symbolUniverse.Count;
-        TelemetryLabel.Text = $"MATCHES: {sorted.Count} / {grandTotal} SYMBOLS";
+        TelemetryLabel.Text = $"MATCHES: {sorted.Count} / {_symbolUniverse.Count} SYMBOLS";
     }
 
     private StackPanel BuildMasterRow(ExtractedSymbol symbol, string filePath)
