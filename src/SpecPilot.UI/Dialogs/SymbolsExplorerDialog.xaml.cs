@@ -140,7 +140,7 @@ public sealed partial class SymbolsExplorerDialog : UserControl
         // A blank or whitespace-only query matches every symbol of the active kind.
         var query = SearchBox.Text?.Trim() ?? string.Empty;
 
-        var sorted = _symbolUniverse.Where(entry =>
+        var matches = _symbolUniverse.Where(entry =>
         {
             // Kinds compare case-insensitively with the chip labels; a symbol whose kind has no
             // chip is shown only under ALL.
@@ -161,7 +161,7 @@ public sealed partial class SymbolsExplorerDialog : UserControl
         MasterList.Items.Clear();
         _currentView.Clear();
 
-        foreach (var entry in sorted)
+        foreach (var entry in matches)
         {
             _currentView.Add(entry);
             var row = BuildMasterRow(entry.Symbol, entry.File);
@@ -169,7 +169,7 @@ public sealed partial class SymbolsExplorerDialog : UserControl
             MasterList.Items.Add(row);
         }
 
-        TelemetryLabel.Text = $"MATCHES: {sorted.Count} / {_symbolUniverse.Count} SYMBOLS";
+        TelemetryLabel.Text = $"MATCHES: {matches.Count} / {_symbolUniverse.Count} SYMBOLS";
     }
 
     private StackPanel BuildMasterRow(ExtractedSymbol symbol, string filePath)
