@@ -4,7 +4,6 @@ namespace SpecPilot.Core.Models;
 
 /// <summary>
 /// Cache index linking source files to extracted symbol table entries.
-/// Governed by SPEC-E059 §3 and §5.
 /// </summary>
 public record SymbolsCache(
     string SchemaVersion,
@@ -15,7 +14,6 @@ public record SymbolsCache(
 
 /// <summary>
 /// Post-execution verification block embedded in atomic tasks.
-/// Governed by SPEC-E062 §3.
 /// </summary>
 public record AcceptanceVerification(
     [property: JsonPropertyName("test_type")]            string TestType,
@@ -23,7 +21,6 @@ public record AcceptanceVerification(
 
 /// <summary>
 /// Documentation gate block embedded in atomic tasks.
-/// Governed by SPEC-E065 §3 and §4.
 /// </summary>
 public record DocGate(
     [property: JsonPropertyName("required_spec_updates")] IReadOnlyList<string> RequiredSpecUpdates,
@@ -32,7 +29,6 @@ public record DocGate(
 
 /// <summary>
 /// Human verification clearance block.
-/// Governed by SPEC-E066 §3.
 /// </summary>
 public record VerificationClearance(
     [property: JsonPropertyName("verified_at_utc")]      DateTime VerifiedAtUtc,
@@ -41,7 +37,6 @@ public record VerificationClearance(
 
 /// <summary>
 /// Atomic task definition — the unit of work within task queues.
-/// Governed by SPEC-E062 §3.
 /// </summary>
 public record AtomicTask(
     [property: JsonPropertyName("task_id")]                 string TaskId,
