@@ -266,7 +266,7 @@ public partial class MainWindow : Window
                 if (!newStore.Exists())
                 {
                     string folderName = Path.GetFileName(selectedFolder.Path);
-                    // Zero-state fallback: Seamlessly seed minimal .specpilot/project.json and task.ledger.json
+                    // Zero-state fallback: Seamlessly seed minimal .specpilot/project.json and ledger.json
                     var stubProfile = new ProjectProfile(
                         SchemaVersion: "1.0.0",
                         ProjectId: folderName.ToLowerInvariant().Replace(" ", "-"),
